@@ -1,0 +1,78 @@
+using System.IO;
+using System.Net;
+
+namespace TalviNo
+{
+    public class NorsatiaFTP
+    {
+        /// <summary>
+        /// Downloads Url/FileName into SavePath under the same name. Any failure, connection or
+        /// file, returns false instead of throwing.
+        /// </summary>
+        public bool GetFile(string SavePath, string Url, string FileName)
+        {
+            try
+            {
+                FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
+                request.Method = WebRequestMethods.Ftp.DownloadFile;
+
+                Stream ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
+
+                byte[] buffer = new byte[2048];
+                int count = 0;
+
+                // FileMode.Create overwrites an existing file, and a copy that fails midway leaves
+                // the partial file on disk.
+                using (FileStream file = new FileStream(SavePath + "/" + FileName, FileMode.Create))
+                {
+                    while ((count = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        file.Write(buffer, 0, count);
+                    }
+
+                    ftpStream.Close();
+                }
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+
+        /// <summary>
+        /// A call with three arguments binds to the overload above, so this one runs only when
+        /// SaveName is passed.
+        /// </summary>
+        public bool GetFile(string SavePath, string Url, string FileName, string SaveName = null)
+        {
+            try
+            {
+                FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
+                request.Method = WebRequestMethods.Ftp.DownloadFile;
+
+                Stream ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
+
+                byte[] buffer = new byte[2048];
+                int count = 0;
+
+                // A null or empty SaveName keeps the remote name.
+                using (FileStream file = new FileStream(SavePath + "/" + (string.IsNullOrEmpty(SaveName) ? FileName : SaveName), FileMode.Create))
+                {
+                    while ((count = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        file.Write(buffer, 0, count);
+                    }
+
+                    ftpStream.Close();
+                }
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}
