@@ -1,0 +1,30 @@
+using System;
+using System.Windows.Input;
+
+namespace JalraRel.Base
+{
+    /// <summary>
+    /// A command that runs an action and can always run.
+    /// </summary>
+    public class ReplyCommand : ICommand
+    {
+        private readonly Action<object> _execute;
+
+        public ReplyCommand(Action<object> execute)
+        {
+            _execute = execute;
+        }
+
+        public event EventHandler CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public void Execute(object parameter)
+        {
+            _execute(parameter);
+        }
+    }
+}
