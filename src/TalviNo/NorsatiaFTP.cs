@@ -11,6 +11,7 @@ namespace TalviNo
         /// </summary>
         public bool GetFile(string SavePath, string Url, string FileName)
         {
+            string partialFile = null;
             try
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
@@ -21,10 +22,11 @@ namespace TalviNo
                 byte[] buffer = new byte[2048];
                 int count = 0;
 
-                // FileMode.Create overwrites an existing file, and a copy that fails midway leaves
-                // the partial file on disk.
+                // FileMode.Create overwrites an existing file, and a copy that fails midway removes
+                // the partial file.
                 using (FileStream file = new FileStream(SavePath + "/" + FileName, FileMode.Create))
                 {
+                    partialFile = file.Name;
                     while ((count = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         file.Write(buffer, 0, count);
@@ -36,6 +38,7 @@ namespace TalviNo
             }
             catch
             {
+                RemovePartialFile(partialFile);
                 return false;
             }
         }
@@ -47,6 +50,7 @@ namespace TalviNo
         /// </summary>
         public bool GetFile(string SavePath, string Url, string FileName, string SaveName = null)
         {
+            string partialFile = null;
             try
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
@@ -60,6 +64,7 @@ namespace TalviNo
                 // A null or empty SaveName keeps the remote name.
                 using (FileStream file = new FileStream(SavePath + "/" + (string.IsNullOrEmpty(SaveName) ? FileName : SaveName), FileMode.Create))
                 {
+                    partialFile = file.Name;
                     while ((count = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         file.Write(buffer, 0, count);
@@ -71,7 +76,22 @@ namespace TalviNo
             }
             catch
             {
+                RemovePartialFile(partialFile);
                 return false;
+            }
+        }
+
+        private static void RemovePartialFile(string partialFile)
+        {
+            try
+            {
+                if (partialFile != null)
+                {
+                    File.Delete(partialFile);
+                }
+            }
+            catch
+            {
             }
         }
     }

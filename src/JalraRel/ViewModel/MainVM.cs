@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
+using System.Configuration;
 using GlobalClass;
 using JalraRel.Base;
 using JalraRel.Model;
@@ -50,6 +51,8 @@ namespace JalraRel.ViewModel
 
 
         TalviNo.NorsatiaFTP norsatiaFTP = new TalviNo.NorsatiaFTP();
+
+        private readonly string ftpServer = ConfigurationManager.AppSettings["FtpServer"];
 
         private bool isBeta = Process.GetCurrentProcess().ProcessName.ToLower().Contains("beta");
 
@@ -170,7 +173,7 @@ namespace JalraRel.ViewModel
 
                     if (!File.Exists(App.TempFolder + @"\" + s_ver))
                     {
-                        norsatiaFTP.GetFile(App.TempFolder, "FTP//" + _firmwareTypeSelected.FtpDeviceInfo.FtpRoot, s_ver); //Download VER.txt
+                        norsatiaFTP.GetFile(App.TempFolder, ftpServer + _firmwareTypeSelected.FtpDeviceInfo.FtpRoot, s_ver); //Download VER.txt
                     }
 
                     //get FW release version for GUI display
@@ -327,7 +330,7 @@ namespace JalraRel.ViewModel
 
                 if (!File.Exists(App.TempFolder + @"\" + fileName))
                 {
-                    if (!norsatiaFTP.GetFile(App.TempFolder, "FTP//" + Path.GetDirectoryName(dataArray.FirstOrDefault(x => x.ToLower().Trim().Contains("\\"))), fileName))
+                    if (!norsatiaFTP.GetFile(App.TempFolder, ftpServer + Path.GetDirectoryName(dataArray.FirstOrDefault(x => x.ToLower().Trim().Contains("\\"))), fileName))
                     {
                         return false;
                     }
