@@ -581,7 +581,7 @@ namespace JalraRel.ViewModel
                         {
                             load = process;
 
-                            Application.Current.Dispatcher.Invoke(() => UICurrentStatus = UIStatus.UPGRADE_FW_ING_20 + process);
+                            Application.Current.Dispatcher.Invoke(() => UICurrentStatus = UIStatus.UPGRADE_FW_ING + process);
                         }
                     }
                     else
