@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TalviNo.Tests
@@ -56,6 +57,27 @@ namespace TalviNo.Tests
 
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(saveFolder, "saved.hex")));
             Assert.False(File.Exists(Path.Combine(saveFolder, "fw.hex")));
+        }
+
+        [Fact]
+        public async Task GetFile_ServerGoneMidway_ReturnsFalseAndLeavesNoPartialFile()
+        {
+            string savedFile = Path.Combine(saveFolder, "big.hex");
+            FtpServerFixture dyingFtp = new FtpServerFixture();
+            using (FileStream big = File.Create(Path.Combine(dyingFtp.Root, "big.hex")))
+            {
+                big.SetLength(1L << 30);
+            }
+
+            Task<bool> download = Task.Run(() => norsatiaFTP.GetFile(saveFolder, dyingFtp.Url, "big.hex"));
+            while (!download.IsCompleted && (!File.Exists(savedFile) || new FileInfo(savedFile).Length == 0))
+            {
+                await Task.Delay(1);
+            }
+            dyingFtp.Dispose();
+
+            Assert.False(await download);
+            Assert.False(File.Exists(savedFile));
         }
     }
 }
