@@ -170,14 +170,20 @@ namespace JalraRel.ViewModel
                     }
 
                     string s_ver = isBeta ? _firmwareTypeSelected.FtpDeviceInfo.FtpBetaFile : _firmwareTypeSelected.FtpDeviceInfo.FtpFile;
+                    // Every type names its version file alike, so it is saved under its FtpRoot.
+                    string localVer = _firmwareTypeSelected.FtpDeviceInfo.FtpRoot + "_" + s_ver;
 
-                    if (!File.Exists(App.TempFolder + @"\" + s_ver))
+                    if (!File.Exists(App.TempFolder + @"\" + localVer))
                     {
-                        norsatiaFTP.GetFile(App.TempFolder, ftpServer + _firmwareTypeSelected.FtpDeviceInfo.FtpRoot, s_ver); //Download VER.txt
+                        if (!norsatiaFTP.GetFile(App.TempFolder, ftpServer + _firmwareTypeSelected.FtpDeviceInfo.FtpRoot, s_ver, localVer)) //Download VER.txt
+                        {
+                            UICurrentStatus = UIStatus.DOWNLOAD_FAILED;
+                            return;
+                        }
                     }
 
                     //get FW release version for GUI display
-                    string versionspec = File.ReadLines(App.TempFolder + @"\" + s_ver).Where(x => x.Substring(0, 2) != "--").FirstOrDefault().Split(',').Where(x => x.ToLower().Trim()[0] == 'v').FirstOrDefault();
+                    string versionspec = File.ReadLines(App.TempFolder + @"\" + localVer).Where(x => x.Substring(0, 2) != "--").FirstOrDefault().Split(',').Where(x => x.ToLower().Trim()[0] == 'v').FirstOrDefault();
                     LatestVersion = "最新韌體不適用於當前版本 " + versionspec;
 
                 }
@@ -238,7 +244,7 @@ namespace JalraRel.ViewModel
                         devicePath = result;
                         if (!SyncPackNo())
                         {
-                            return;
+                            break;
                         }
 
                         byte[] buf = GetFWInfo();
@@ -314,7 +320,7 @@ namespace JalraRel.ViewModel
         {
             try
             {
-                string s_ver = isBeta ? FirmwareTypeSelected.FtpDeviceInfo.FtpBetaFile : FirmwareTypeSelected.FtpDeviceInfo.FtpFile;
+                string s_ver = FirmwareTypeSelected.FtpDeviceInfo.FtpRoot + "_" + (isBeta ? FirmwareTypeSelected.FtpDeviceInfo.FtpBetaFile : FirmwareTypeSelected.FtpDeviceInfo.FtpFile);
 
                 //skip comment line
                 string[] dataArray = File.ReadAllLines(App.TempFolder + "\\" + s_ver).Where(x => x.Substring(0, 2) != "--").FirstOrDefault().Split(',');
@@ -549,6 +555,7 @@ namespace JalraRel.ViewModel
 
                         if (rBuffer == null)
                         {
+                            usbDeivce.Close();
                             return false;
                         }
 
@@ -560,6 +567,7 @@ namespace JalraRel.ViewModel
                             {
                                 MessageBox.Show("Upgrade Failed " + checksum.ToString("X4"),
                                                 WindowsTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                                usbDeivce.Close();
                                 return false;
                             }
                             Application.Current.Dispatcher.Invoke(() => UICurrentStatus = UIStatus.UPGRADE_FW_ING_20);
@@ -571,6 +579,7 @@ namespace JalraRel.ViewModel
                         if (!ConfirmChecksum(buffer, rBuffer))
                         {
                             MessageBox.Show("Unknown Error", WindowsTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                            usbDeivce.Close();
                             return false;
                         }
                         packNo++;
