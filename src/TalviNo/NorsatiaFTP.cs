@@ -12,12 +12,13 @@ namespace TalviNo
         public bool GetFile(string SavePath, string Url, string FileName)
         {
             string partialFile = null;
+            Stream ftpStream = null;
             try
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                Stream ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
+                ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
 
                 byte[] buffer = new byte[2048];
                 int count = 0;
@@ -38,7 +39,7 @@ namespace TalviNo
             }
             catch
             {
-                RemovePartialFile(partialFile);
+                AbortDownload(ftpStream, partialFile);
                 return false;
             }
         }
@@ -51,12 +52,13 @@ namespace TalviNo
         public bool GetFile(string SavePath, string Url, string FileName, string SaveName = null)
         {
             string partialFile = null;
+            Stream ftpStream = null;
             try
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Url + "/" + FileName);
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
 
-                Stream ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
+                ftpStream = ((FtpWebResponse)request.GetResponse()).GetResponseStream();
 
                 byte[] buffer = new byte[2048];
                 int count = 0;
@@ -76,12 +78,15 @@ namespace TalviNo
             }
             catch
             {
-                RemovePartialFile(partialFile);
+                AbortDownload(ftpStream, partialFile);
                 return false;
             }
         }
 
-        private static void RemovePartialFile(string partialFile)
+        /// <summary>
+        /// Removes the partial file and closes the FTP response, which may itself throw.
+        /// </summary>
+        private static void AbortDownload(Stream ftpStream, string partialFile)
         {
             try
             {
@@ -89,6 +94,7 @@ namespace TalviNo
                 {
                     File.Delete(partialFile);
                 }
+                ftpStream?.Close();
             }
             catch
             {
