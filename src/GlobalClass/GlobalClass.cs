@@ -49,7 +49,7 @@ namespace GlobalClass
         public string FtpBetaFile { get; set; }
     }
 
-    public class FtpOldDevcieInfo
+    public class FtpOldDeviceInfo
     {
     }
 

@@ -26,14 +26,14 @@ namespace JalraRel
 
             // The hook is attached on Loaded because the window only has a handle once it is
             // shown.
-            hwndSource.AddHook(DeveiceChanged);
+            hwndSource.AddHook(DeviceChanged);
         }
 
         /// <summary>
         /// This hook sees every window message. It never sets handled, so WPF still processes each
         /// message normally.
         /// </summary>
-        private IntPtr DeveiceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private IntPtr DeviceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
 
             // During any upgrade state, including failed and finished, or while searching, device

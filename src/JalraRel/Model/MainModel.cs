@@ -10,7 +10,7 @@ namespace JalraRel.Model
         /// Display name for each upgrade type. Indexing with an enum value missing here throws
         /// KeyNotFoundException.
         /// </summary>
-        public static Dictionary<UPGRADETYPE, string> UpgradeTypeDictonary = new Dictionary<UPGRADETYPE, string>()
+        public static Dictionary<UPGRADETYPE, string> UpgradeTypeDictionary = new Dictionary<UPGRADETYPE, string>()
         {
             {UPGRADETYPE.Controller, "Controller" },
             {UPGRADETYPE.TE,  "TE" },
@@ -25,17 +25,17 @@ namespace JalraRel.Model
         public class UpgradeTypeClass
         {
             private string _TypeName;
-            private GlobalClass.FtpOldDevcieInfo _FtpOldDevcieInfo;
+            private GlobalClass.FtpOldDeviceInfo _FtpOldDeviceInfo;
             private GlobalClass.FtpDeviceInfo _FtpDeviceInfo;
             public string TypeName
             {
                 get { return _TypeName; }
                 set { _TypeName = value; }
             }
-            public GlobalClass.FtpOldDevcieInfo FtpOldDevcieInfo
+            public GlobalClass.FtpOldDeviceInfo FtpOldDeviceInfo
             {
-                get { return _FtpOldDevcieInfo; }
-                set { _FtpOldDevcieInfo = value; }
+                get { return _FtpOldDeviceInfo; }
+                set { _FtpOldDeviceInfo = value; }
             }
             public GlobalClass.FtpDeviceInfo FtpDeviceInfo
             {

@@ -47,7 +47,7 @@ namespace JalraRel.ViewModel
 
         public DispatcherTimer Search_USB_Timer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(500) };
 
-        TalviNo.USBDevice usbDeivce = new TalviNo.USBDevice();
+        TalviNo.USBDevice usbDevice = new TalviNo.USBDevice();
 
 
         TalviNo.NorsatiaFTP norsatiaFTP = new TalviNo.NorsatiaFTP();
@@ -88,16 +88,16 @@ namespace JalraRel.ViewModel
             }
         }
 
-        private string _latestVerion;
+        private string _latestVersion;
         public string LatestVersion
         {
 
-            get { return _latestVerion; }
+            get { return _latestVersion; }
             set
             {
-                if (_latestVerion != value)
+                if (_latestVersion != value)
                 {
-                    SetProperty(ref _latestVerion, value);
+                    SetProperty(ref _latestVersion, value);
                 }
             }
         }
@@ -116,19 +116,19 @@ namespace JalraRel.ViewModel
             }
         }
 
-        private UIStatus _uiCurrectStatus;
+        private UIStatus _uiCurrentStatus;
         public UIStatus UICurrentStatus
         {
 
-            get { return _uiCurrectStatus; }
+            get { return _uiCurrentStatus; }
             set
             {
-                if (_uiCurrectStatus != value)
+                if (_uiCurrentStatus != value)
                 {
-                    SetProperty(ref _uiCurrectStatus, value);
+                    SetProperty(ref _uiCurrentStatus, value);
                 }
 
-                switch (_uiCurrectStatus)
+                switch (_uiCurrentStatus)
                 {
                     case UIStatus.NORMAL:
                         Search_USB_Timer.Start();
@@ -220,7 +220,7 @@ namespace JalraRel.ViewModel
                 Search_USB_Timer.Stop();
                 foreach (APDeviceInfo apDeviceInfo in APROM_USB_LIST)
                 {
-                    string result = usbDeivce.Get_USB_Device(Convert.ToInt32(apDeviceInfo.VID, 16), Convert.ToInt32(apDeviceInfo.PID, 16));
+                    string result = usbDevice.Get_USB_Device(Convert.ToInt32(apDeviceInfo.VID, 16), Convert.ToInt32(apDeviceInfo.PID, 16));
 
                     if (result != null)
                     {
@@ -237,7 +237,7 @@ namespace JalraRel.ViewModel
 
                 foreach (LDDeviceInfo ldDeviceInfo in LDROM_USB_LIST)
                 {
-                    string result = usbDeivce.Get_USB_Device(Convert.ToInt32(ldDeviceInfo.VID, 16), Convert.ToInt32(ldDeviceInfo.PID, 16));
+                    string result = usbDevice.Get_USB_Device(Convert.ToInt32(ldDeviceInfo.VID, 16), Convert.ToInt32(ldDeviceInfo.PID, 16));
 
                     if (result != null)
                     {
@@ -262,7 +262,7 @@ namespace JalraRel.ViewModel
 
         private byte[] GetFWInfo()
         {
-            if (usbDeivce.Open(devicePath))
+            if (usbDevice.Open(devicePath))
             {
                 byte[] buffer = new byte[65];
                 buffer[1] = 0xA6;
@@ -270,17 +270,17 @@ namespace JalraRel.ViewModel
                 buffer[9] = 0x5A;
                 buffer[10] = 0x50;
 
-                if (usbDeivce.WriteByte(buffer))
+                if (usbDevice.WriteByte(buffer))
                 {
                     packNo++;
                     byte[] buf = ReadCheckPackNo(packNo);
                     packNo++;
-                    usbDeivce.Close();
+                    usbDevice.Close();
                     return buf;
                 }
                 else
                 {
-                    usbDeivce.Close();
+                    usbDevice.Close();
                 }
             }
             return null;
@@ -356,8 +356,8 @@ namespace JalraRel.ViewModel
             try
             {
                 UpgradeTypes = new ObservableCollection<UpgradeTypeClass>() {
-                    new UpgradeTypeClass() { TypeName = UpgradeTypeDictonary[UPGRADETYPE.TE], FtpDeviceInfo = new FtpDeviceInfo() { FtpRoot = "ZPFT-1800B", FtpFile = "VER.txt", FtpBetaFile = "VER_BETA.txt"} },
-                    new UpgradeTypeClass() { TypeName = UpgradeTypeDictonary[UPGRADETYPE.Controller], FtpDeviceInfo = new FtpDeviceInfo() { FtpRoot = "ZPFT-1800BIF12", FtpFile = "VER.txt", FtpBetaFile = "VER_BETA.txt"} }
+                    new UpgradeTypeClass() { TypeName = UpgradeTypeDictionary[UPGRADETYPE.TE], FtpDeviceInfo = new FtpDeviceInfo() { FtpRoot = "ZPFT-1800B", FtpFile = "VER.txt", FtpBetaFile = "VER_BETA.txt"} },
+                    new UpgradeTypeClass() { TypeName = UpgradeTypeDictionary[UPGRADETYPE.Controller], FtpDeviceInfo = new FtpDeviceInfo() { FtpRoot = "ZPFT-1800BIF12", FtpFile = "VER.txt", FtpBetaFile = "VER_BETA.txt"} }
                 };
             }
             catch (Exception e)
@@ -397,7 +397,7 @@ namespace JalraRel.ViewModel
 
                 foreach (APDeviceInfo apDeviceInfo in APROM_USB_LIST)
                 {
-                    string result = usbDeivce.Get_USB_Device(Convert.ToInt32(apDeviceInfo.VID, 16), Convert.ToInt32(apDeviceInfo.PID, 16));
+                    string result = usbDevice.Get_USB_Device(Convert.ToInt32(apDeviceInfo.VID, 16), Convert.ToInt32(apDeviceInfo.PID, 16));
 
                     if (result != null)
                     {
@@ -426,7 +426,7 @@ namespace JalraRel.ViewModel
             {
                 foreach (LDDeviceInfo ldDeviceInfo in LDROM_USB_LIST)
                 {
-                    string result = usbDeivce.Get_USB_Device(Convert.ToInt32(ldDeviceInfo.VID, 16), Convert.ToInt32(ldDeviceInfo.PID, 16));
+                    string result = usbDevice.Get_USB_Device(Convert.ToInt32(ldDeviceInfo.VID, 16), Convert.ToInt32(ldDeviceInfo.PID, 16));
                     if (result != null)
                     {
                         devicePath = result;
@@ -448,7 +448,7 @@ namespace JalraRel.ViewModel
         {
             while (true)
             {
-                byte[] buf = usbDeivce.ReadByte();
+                byte[] buf = usbDevice.ReadByte();
 
                 if (buf?[0] == 1 && buf?[1] == 1 && buf?[2] == 2 && buf[4] == 192)
                 {
@@ -465,7 +465,7 @@ namespace JalraRel.ViewModel
             do
             {
                 System.Threading.Thread.Sleep(50);
-                byte[] buf = usbDeivce.ReadByte();
+                byte[] buf = usbDevice.ReadByte();
                 Log(buf);
 
                 if (buf?[0] == 1 && buf?[1] == 1 && buf?[2] == 2 && (buf?[4] & 0x10) == 0x10 && (buf?[4] & 0x20) == 0)
@@ -495,7 +495,7 @@ namespace JalraRel.ViewModel
         private bool StartUpgradeFW()
         {
             SyncPackNo();
-            if (usbDeivce.Open(devicePath))
+            if (usbDevice.Open(devicePath))
             {
                 int load = 0;
                 int process;
@@ -545,7 +545,7 @@ namespace JalraRel.ViewModel
                         }
                     }
 
-                    if (usbDeivce.WriteByte(buffer))
+                    if (usbDevice.WriteByte(buffer))
                     {
                         Log(buffer);
 
@@ -555,7 +555,7 @@ namespace JalraRel.ViewModel
 
                         if (rBuffer == null)
                         {
-                            usbDeivce.Close();
+                            usbDevice.Close();
                             return false;
                         }
 
@@ -567,19 +567,19 @@ namespace JalraRel.ViewModel
                             {
                                 MessageBox.Show("Upgrade Failed " + checksum.ToString("X4"),
                                                 WindowsTitle, MessageBoxButton.OK, MessageBoxImage.Error);
-                                usbDeivce.Close();
+                                usbDevice.Close();
                                 return false;
                             }
                             Application.Current.Dispatcher.Invoke(() => UICurrentStatus = UIStatus.UPGRADE_FW_ING_20);
                             packNo++;
-                            usbDeivce.Close();
+                            usbDevice.Close();
                             return true;
                         }
 
                         if (!ConfirmChecksum(buffer, rBuffer))
                         {
                             MessageBox.Show("Unknown Error", WindowsTitle, MessageBoxButton.OK, MessageBoxImage.Error);
-                            usbDeivce.Close();
+                            usbDevice.Close();
                             return false;
                         }
                         packNo++;
@@ -598,16 +598,16 @@ namespace JalraRel.ViewModel
                         break;
                     }
                 }
-                usbDeivce.Close();
+                usbDevice.Close();
                 return false;
             }
-            usbDeivce.Close();
+            usbDevice.Close();
             return false;
         }
 
         private bool EndUpgradeFW()
         {
-            if (!usbDeivce.Open(devicePath))
+            if (!usbDevice.Open(devicePath))
             {
                 return false;
             }
@@ -616,14 +616,14 @@ namespace JalraRel.ViewModel
             buffer[5] = (byte)(packNo & 0xFF);
             buffer[6] = (byte)(packNo >> 8);
 
-            bool WriteReturn = usbDeivce.WriteByte(buffer);
-            usbDeivce.Close();
+            bool WriteReturn = usbDevice.WriteByte(buffer);
+            usbDevice.Close();
             return WriteReturn;
         }
 
         private bool SyncPackNo(int PackNo = 0)
         {
-            if (usbDeivce.Open(devicePath))
+            if (usbDevice.Open(devicePath))
             {
                 packNo = PackNo;
                 byte[] buffer = new byte[65];
@@ -631,7 +631,7 @@ namespace JalraRel.ViewModel
                 buffer[5] = (byte)packNo;
                 buffer[9] = (byte)packNo;
 
-                if (usbDeivce.WriteByte(buffer))
+                if (usbDevice.WriteByte(buffer))
                 {
                     packNo++;
                     byte[] buf = ReadCheckPackNo(packNo);
@@ -639,12 +639,12 @@ namespace JalraRel.ViewModel
                     if (buf != null)
                     {
                         packNo++;
-                        usbDeivce.Close();
+                        usbDevice.Close();
                         return true;
                     }
                 }
             }
-            usbDeivce.Close();
+            usbDevice.Close();
             return false;
         }
 
@@ -666,7 +666,7 @@ namespace JalraRel.ViewModel
             int count = 0;
             do
             {
-                byte[] rBuffer = usbDeivce.ReadByte();
+                byte[] rBuffer = usbDevice.ReadByte();
 
                 if (rBuffer == null)
                 {
@@ -741,7 +741,7 @@ namespace JalraRel.ViewModel
 
         private bool Change_To_LDROM()
         {
-            if (!usbDeivce.Open(devicePath))
+            if (!usbDevice.Open(devicePath))
             {
                 return false;
             }
@@ -756,16 +756,16 @@ namespace JalraRel.ViewModel
             data[5] = (byte)0x57;
             data[6] = (byte)0x4F;
 
-            bool result = usbDeivce.WriteByte(data);
+            bool result = usbDevice.WriteByte(data);
 
-            usbDeivce.Close();
+            usbDevice.Close();
 
             return result;
         }
 
         private bool Change_To_APROM()
         {
-            if (!usbDeivce.Open(devicePath))
+            if (!usbDevice.Open(devicePath))
             {
                 return false;
             }
@@ -780,9 +780,9 @@ namespace JalraRel.ViewModel
             data[5] = (byte)0x74;
             data[6] = (byte)0x6C;
 
-            bool result = usbDeivce.WriteByte(data);
+            bool result = usbDevice.WriteByte(data);
 
-            usbDeivce.Close();
+            usbDevice.Close();
 
             return result;
         }
