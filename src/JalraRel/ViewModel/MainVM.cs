@@ -208,9 +208,9 @@ namespace JalraRel.ViewModel
 
         public string DeviceImg { get { return _deviceImg; } }
 
-        public ICommand ButtonStart { get { return new ReplyCommand(async (x) => { UICurrentStatus = await Task.Run(() => FtpFileDownload()) ? await Task.Run(() => RunUpgradeFW()) ? UIStatus.UPGRADE_FW_FINISH : UIStatus.UPGRADE_FW_FAILED : UIStatus.DOWNLOAD_FAILED; }); } }
+        public ICommand ButtonStart { get { return new RelayCommand(async (x) => { UICurrentStatus = await Task.Run(() => FtpFileDownload()) ? await Task.Run(() => RunUpgradeFW()) ? UIStatus.UPGRADE_FW_FINISH : UIStatus.UPGRADE_FW_FAILED : UIStatus.DOWNLOAD_FAILED; }); } }
 
-        public ICommand ButtonConfirm { get { return new ReplyCommand((x) => { UICurrentStatus = UIStatus.NORMAL; }); } }
+        public ICommand ButtonConfirm { get { return new RelayCommand((x) => { UICurrentStatus = UIStatus.NORMAL; }); } }
         #endregion
 
         private void Search_USB_Timer_Tick(object sender, EventArgs e)

@@ -6,11 +6,11 @@ namespace JalraRel.Base
     /// <summary>
     /// A command that runs an action and can always run.
     /// </summary>
-    public class ReplyCommand : ICommand
+    public class RelayCommand : ICommand
     {
         private readonly Action<object> _execute;
 
-        public ReplyCommand(Action<object> execute)
+        public RelayCommand(Action<object> execute)
         {
             _execute = execute;
         }
