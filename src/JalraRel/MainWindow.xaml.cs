@@ -72,8 +72,7 @@ namespace JalraRel
             // values leave the status unchanged.
             if (msg == 537)
             {
-                int isAdded = wParam.ToInt32();
-                switch (isAdded)
+                switch (wParam.ToInt32())
                 {
                     case 0x8004:
                         _mainVM.UICurrentStatus = GlobalClass.UIStatus.NORMAL;

@@ -658,7 +658,7 @@ namespace JalraRel.ViewModel
 
             int rChecksum = rBuffer[1] + (rBuffer[2] << 8);
 
-            return (wChecksum == rChecksum) ? true : false;
+            return wChecksum == rChecksum;
         }
 
         private byte[] ReadCheckPackNo(int PackNo)
@@ -699,10 +699,9 @@ namespace JalraRel.ViewModel
                 return null;
             }
 
-            IEnumerable<string> lines = File.ReadLines(filePath);
             byte[] array = new byte[0];
 
-            lines.ToList().ForEach(x =>
+            File.ReadLines(filePath).ToList().ForEach(x =>
             {
                 if (x[7] == '0' && x[8] == '0')
                 {
@@ -749,12 +748,12 @@ namespace JalraRel.ViewModel
             byte[] data = new byte[isPS3 ? 49 : 32];
 
             data[0] = isPS3 ? (byte)0x01 : (byte)0x05;
-            data[1] = (byte)0x06;
-            data[2] = (byte)0x04;
-            data[3] = (byte)0x89;
-            data[4] = (byte)0x66;
-            data[5] = (byte)0x57;
-            data[6] = (byte)0x4F;
+            data[1] = 0x06;
+            data[2] = 0x04;
+            data[3] = 0x89;
+            data[4] = 0x66;
+            data[5] = 0x57;
+            data[6] = 0x4F;
 
             bool result = usbDevice.WriteByte(data);
 
@@ -773,12 +772,12 @@ namespace JalraRel.ViewModel
             byte[] data = new byte[isPS3 ? 49 : 32];
 
             data[0] = isPS3 ? (byte)0x01 : (byte)0x05;
-            data[1] = (byte)0x06;
-            data[2] = (byte)0x04;
-            data[3] = (byte)0x89;
-            data[4] = (byte)0x66;
-            data[5] = (byte)0x74;
-            data[6] = (byte)0x6C;
+            data[1] = 0x06;
+            data[2] = 0x04;
+            data[3] = 0x89;
+            data[4] = 0x66;
+            data[5] = 0x74;
+            data[6] = 0x6C;
 
             bool result = usbDevice.WriteByte(data);
 
